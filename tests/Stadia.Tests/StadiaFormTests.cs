@@ -1,7 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Stadia;
 using Xunit;
 
@@ -33,6 +36,23 @@ namespace Stadia.Tests
             {
                 Assert.NotNull(bitmap.GetValue(null));
             }
+        }
+    }
+
+    static class Wait
+    {
+        /// <summary>
+        /// Pumps the window's messages until the condition holds, for at most five seconds.
+        /// </summary>
+        public static void Until(Func<bool> condition)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (!condition() && waited.ElapsedMilliseconds < 5000)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(condition());
         }
     }
 }
