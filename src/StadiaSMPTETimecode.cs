@@ -173,7 +173,8 @@ namespace Stadia
                     }
                     else
                     {
-                        Thread.Sleep(10);
+                        // Lets go of the lock while it waits, so the capture thread can write.
+                        Monitor.Wait(FDecoder, 10);
                     }
                 }
             }
