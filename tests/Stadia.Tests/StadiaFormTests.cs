@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -13,17 +14,26 @@ namespace Stadia.Tests
     public class StadiaFormTests
     {
         [Fact]
-        public void WindowStartsTheRadioLinkAndStopsItOnClose()
+        public void WindowStartsTheRadioLinkAndTimecodeAndStopsThemOnClose()
         {
+            StadiaSMPTETimeCodeTests.LtcWav audio = new StadiaSMPTETimeCodeTests.LtcWav().Silence(2000);
+            audio.Dispose();
+            Environment.SetEnvironmentVariable("STADIA_AUDIO_IN", audio.Path);
             StadiaForm form = new StadiaForm();
             form.Show();
+            Environment.SetEnvironmentVariable("STADIA_AUDIO_IN", null);
             Thread readThread = (Thread)typeof(RadioPortChat).GetField("readThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Thread listenThread = (Thread)typeof(StadiaSMPTETimeCode).GetField("listenThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Assert.Same(form, RadioPortChat.mainform);
             Assert.True(readThread.IsAlive);
+            Assert.True(listenThread.IsAlive);
 
             form.Close();
+            File.Delete(audio.Path);
             Assert.False(readThread.IsAlive);
+            Assert.False(listenThread.IsAlive);
             Assert.False(RadioPortChat.commsActive);
+            Assert.False(StadiaSMPTETimeCode.timecodeActive);
         }
 
         [Fact]
