@@ -192,7 +192,9 @@ namespace Stadia
                                     read_inbuf[i] = read_inbuf[i + result];
                                 }
                                 read_pos -= (result);   //less the len from the write point
-                                read_len -= (result);   //less the len from the read still to process
+                                // The frame can begin with bytes from an earlier read, so the
+                                // new bytes left are never more than the bytes left.
+                                read_len = Math.Min(read_len, read_pos);   //the new bytes still to process
                                 portTime.Restart();
 
                             }
@@ -314,7 +316,7 @@ namespace Stadia
                         }
                         return ulen + 4;
                     }
-                    return 8;
+                    return ulen + 4;
                 case 0x81:
                     break;
                 default:
@@ -411,7 +413,18 @@ namespace Stadia
                 // commsActive is true only for this window, so the read thread reads and decodes
                 // replies from this port alone.
                 commsActive = true;
-                _serialPort.Write(txbuf, 0, 5);
+                try
+                {
+                    _serialPort.Write(txbuf, 0, 5);
+                }
+                // A port that opens but takes no write is closed below like one that does not
+                // answer.
+                catch (TimeoutException)
+                {
+                }
+                catch (System.IO.IOException)
+                {
+                }
                 // Gives the 10 ms read thread time to receive and decode the firmware reply before
                 // the port is closed.
                 Thread.Sleep(200); //Timeout

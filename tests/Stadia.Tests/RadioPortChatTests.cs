@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 using Stadia;
 using Xunit;
 
@@ -70,6 +73,70 @@ namespace Stadia.Tests
             finally
             {
                 form.Close();
+            }
+        }
+
+        [DllImport("libc")]
+        static extern int open(string path, int flags);
+        [DllImport("libc")]
+        static extern int tcflow(int fd, int action);
+        [DllImport("libc")]
+        static extern int close(int fd);
+
+        [Fact]
+        public void ProbeClosesAPortThatTakesNoWrites()
+        {
+            // TCOOFF (0) suspends output on the module's port until TCOON (1), so writes time out.
+            string modulePort = Environment.GetEnvironmentVariable("STADIA_RADIO_PORT") ?? "/dev/ttyUSB0";
+            int fd = open(modulePort, 0x102);   // O_RDWR | O_NOCTTY
+            tcflow(fd, 0);
+            try
+            {
+                Assert.Equal("", RadioPortChat.FindWurthPortName());
+                Assert.False(RadioPortChat.commsActive);
+            }
+            finally
+            {
+                tcflow(fd, 1);
+                close(fd);
+            }
+        }
+
+        [Fact]
+        public void ReadDecodesAFrameThatFollowsATailInTheSameRead()
+        {
+            // A pseudo-terminal pair of the test's own: the read thread reads one end, and the
+            // test writes the other.
+            string ends = Path.Combine(Path.GetTempPath(), "stadia-pty-" + Guid.NewGuid());
+            Process socat = Process.Start("socat", "pty,rawer,link=" + ends + "-link pty,rawer,link=" + ends + "-test");
+            StadiaForm form = new StadiaForm();
+            Assert.NotEqual(IntPtr.Zero, form.Handle);
+            SerialPort link = new SerialPort(ends + "-link", 115200);
+            SerialPort test = new SerialPort(ends + "-test", 115200);
+            try
+            {
+                Wait.Until(() => File.Exists(ends + "-link") && File.Exists(ends + "-test"));
+                link.Open();
+                test.Open();
+                typeof(RadioPortChat).GetField("_serialPort", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, link);
+                RadioPortChat.thread_init(form);
+                RadioPortChat.commsActive = true;
+                // The 13-byte factory settings reply comes in two reads, and the second also
+                // holds a whole 8-byte data packet.
+                byte[] frames = Frame(0x4A, 0x3D, 0x2C, 0x1B, 0x0A, 0x02, 0x01, 0x00, 0, 0).Concat(Frame(0x81, 0xAA, 0xBB, 0xCC, 0x50)).ToArray();
+                test.Write(frames, 0, 8);
+                Thread.Sleep(50);
+                test.Write(frames, 8, 13);
+                Wait.Until(() => Shows(form, new byte[] { 0xAA, 0xBB, 0xCC }));
+            }
+            finally
+            {
+                RadioPortChat.commsActive = false;
+                RadioPortChat.thread_close();
+                link.Close();
+                test.Close();
+                socat.Kill();
+                form.Dispose();
             }
         }
 
