@@ -30,11 +30,7 @@ namespace Stadia
 
         private void StadiaForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // The listen thread exists only while timecode is active.
-            if (StadiaSMPTETimeCode.timecodeActive)
-            {
-                StadiaSMPTETimeCode.thread_close();
-            }
+            StadiaSMPTETimeCode.thread_close();
             RadioPortChat.port_close();
             RadioPortChat.thread_close();
         }

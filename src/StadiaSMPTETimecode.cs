@@ -59,7 +59,11 @@ namespace Stadia
             }
             timecodeActive = false;
             _continue = false;
-            listenThread.Join();
+            // There is no listen thread when thread_init found no capture device.
+            if (listenThread != null)
+            {
+                listenThread.Join();
+            }
         }
         /// <summary>
         /// Runs on the capture thread. The lock on FDecoder keeps writes from overlapping Listen's
@@ -157,10 +161,11 @@ namespace Stadia
                             // Example: 01:02:03 frame 10 at 25 fps gives 3600000 + 120000 + 3000 +
                             // 400 = 3723400.
                             newTimecodeTime = (tc.Hours * 3600000) + (tc.Minutes * 60000) + (tc.Seconds * 1000) + (tc.Frame * frameTick);
-                            // Accepts the same time or a step of under 43 ms, which is one frame.
+                            // Accepts the same time or a step of up to 43 ms, which is one frame
+                            // (at 30 fps, frame 29 to the next second's frame 0 is 1000 - 957).
                             // After a jump the clock holds, but previousTick still moves, so the
                             // next frame in sequence is accepted.
-                            if ((newTimecodeTime >= previousTick) && (newTimecodeTime < (previousTick + 43)))
+                            if ((newTimecodeTime >= previousTick) && (newTimecodeTime <= (previousTick + 43)))
                             {
                                 timecodeTime = newTimecodeTime;
                             }
