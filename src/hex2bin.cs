@@ -63,7 +63,8 @@ namespace Stadia
                 foreach (char c in line)
                 {
                     hex_digit_process (c);
-                    // Conversion stops at the first line whose checksum fails.
+                    // Conversion stops at the first line whose checksum fails, or at data past
+                    // the buffer.
                     if (errors) return null;
                 }
             }
@@ -211,10 +212,20 @@ namespace Stadia
                     {
                         byte_state = byte_states.BYTE_STATES_EXT_LIN_ADDR_HI;
                     }
+                    else // start address records (03, 05) put nothing in the image
+                    {
+                        byte_state = byte_states.BYTE_STATES_COLON;
+                    }
                     break;
 
                 case byte_states.BYTE_STATES_LINE_DATA:
 
+                    // Data past the end of the buffer fails the conversion.
+                    if (line_addr >= binary.Length)
+                    {
+                        errors = true;
+                        break;
+                    }
                     binary[line_addr++] = b;
                     // binary_size is one past the highest address written, not a count of bytes
                     // written.

@@ -26,9 +26,17 @@ namespace Stadia.Tests
         }
 
         [Fact]
-        public void BadChecksumGivesNull()
+        public void StartAddressRecordsAddNoData()
+        {
+            Assert.Equal(new byte[] { 0x55 }, new hex2bin().convert(":0100000055AA\n:0400000500000000F7\n:00000001FF\n"));
+        }
+
+        [Fact]
+        public void BadChecksumOrDataPastTheBufferGivesNull()
         {
             Assert.Null(new hex2bin().convert(":0100000055AB\n:00000001FF\n"));
+            // Linear base 0x80000 is one past the 512 KiB buffer.
+            Assert.Null(new hex2bin().convert(":020000040008F2\n:0100000055AA\n:00000001FF\n"));
         }
     }
 }
