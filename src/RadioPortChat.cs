@@ -307,7 +307,7 @@ namespace Stadia
                             {
                                 StadiaForm.g_ThisStadiaForm.g_radioMultiplier = 3;
                             }
-                            StadiaForm.g_ThisStadiaForm.g_radioProfile = (int)srcbuf[4];
+                            StadiaForm.g_ThisStadiaForm.g_radioProfile = srcbuf[4];
                         }
                         else
                         {
@@ -341,7 +341,7 @@ namespace Stadia
             {
                 output[i] = srcbuf[i + 3];
             }
-            mainform.decodeReceivedMessage(output, ulen - 1); ;
+            mainform.decodeReceivedMessage(output, ulen - 1);
             return ulen + 4;
         }
 
