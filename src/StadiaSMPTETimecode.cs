@@ -101,8 +101,7 @@ namespace Stadia
 
         static bool getwave(int toUse)
         {
-            int inputCount = 0;
-            String devicename;
+            int deviceIndex = 0;
 
             // Converts the position among capture devices into an index into AudioDevices, which
             // also holds output devices. Example: [output, input] with toUse 0 gives index 1.
@@ -110,7 +109,7 @@ namespace Stadia
             {
                 if (device.DataFlow != DataFlow.Capture)
                 {
-                    inputCount++;
+                    deviceIndex++;
                     continue;
                 }
                 if (toUse == 0)
@@ -118,11 +117,10 @@ namespace Stadia
                     break;
                 }
                 toUse--;
-                inputCount++;
+                deviceIndex++;
             }
-            MMDevice selectedDevice = AudioDevices[inputCount];
-            devicename = selectedDevice.FriendlyName ?? "";
-            Console.WriteLine("SELECTED:" + devicename);
+            MMDevice selectedDevice = AudioDevices[deviceIndex];
+            Console.WriteLine("SELECTED:" + selectedDevice.FriendlyName);
 
             waveIn = new WasapiCapture(selectedDevice);
             // The decoder is built from this sample rate, so the format has to be set before the
