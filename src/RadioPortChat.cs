@@ -32,12 +32,12 @@ namespace Stadia
         /// Must run before port_init. The probe only succeeds when this thread decodes the firmware
         /// reply.
         /// </summary>
-        public static void thread_init(StadiaForm infrom)
+        public static void thread_init(StadiaForm inForm)
         {
             _continue = true;
             readThread = new Thread(Read);
             readThread.Start();
-            mainform = infrom;
+            mainform = inForm;
         }
 
         public static void thread_close()

@@ -31,7 +31,7 @@ namespace Stadia
         /// With no capture device, or no device opened, nothing starts and timecodeActive stays
         /// false.
         /// </summary>
-        public static void thread_init(StadiaForm infrom)
+        public static void thread_init(StadiaForm inForm)
         {
             timecodeTime = 0;
             if (getAudioInputList() == 0)
@@ -46,7 +46,7 @@ namespace Stadia
             _continue = true;
             listenThread = new Thread(Listen);
             listenThread.Start();
-            mainform = infrom;
+            mainform = inForm;
             timecodeActive = true;
         }
 
